@@ -1,0 +1,8 @@
+namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Domain
+{
+    public enum BillCharacterSet
+    {
+        Latin1Subset = 0,
+        ExtendedLatin = 1
+    }
+}
