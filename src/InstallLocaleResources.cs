@@ -99,7 +99,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment
                 if (fileName.Length < 19)
                     continue;
 
-                var culture = fileName.Substring(10, 5);
+                var culture = fileName.Substring(11, 5);
                 string currentName = null;
 
                 using var reader = new XmlTextReader(xmlFile);

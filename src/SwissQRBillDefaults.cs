@@ -15,11 +15,19 @@ public static class SwissQRBillDefaults
 
     #endregion
 
+    #region Plugin
+
+    public static string SystemName => PluginLog.SystemName;
+
+    public static string PluginName => PluginLog.SystemName;
+
+    #endregion
+
     #region Routes
 
     public static string PdfRoute => "MelveVo.SwissQRBillPayment.Pdf";
 
-    public static string PdfUrl => "MelveVo/SwissQRBillPayment/Pdf/{pin}.pdf";
+    public static string PdfUrl => "MelveVo/SwissQRBillPayment/Pdf/{orderGuid}.pdf";
 
     public static string PdfPath => "MelveVo/SwissQRBillPayment/Pdf";
 
@@ -28,6 +36,16 @@ public static class SwissQRBillDefaults
     public static string SvgUrl => "Plugin.SwissQRBillPayment/Svg";
 
     public static string CacheControl => "no-cache, no-store, must-revalidate";
+
+    public static string HeaderCacheControl => "Cache-Control";
+
+    public static string HeaderVary => "Vary";
+
+    public static string VaryAcceptEncoding => "Accept-Encoding";
+
+    public static string HeaderContentDisposition => "Content-Disposition";
+
+    public static string DispositionInline => "inline";
 
     #endregion
 
@@ -39,27 +57,27 @@ public static class SwissQRBillDefaults
 
     #region Tokens
 
-    public static string TokenIban => "{%MelveVo.SwissQRBill.OrderPlaced.StoreOwnerNotification.IBAN%}";
+    public static string TokenIban => "MelveVo.SwissQRBill.OrderPlaced.StoreOwnerNotification.IBAN";
 
-    public static string TokenReference => "{%MelveVo.SwissQRBill.OrderPlaced.StoreOwnerNotification.Reference%}";
+    public static string TokenReference => "MelveVo.SwissQRBill.OrderPlaced.StoreOwnerNotification.Reference";
 
-    public static string TokenReferenceType => "{%MelveVo.SwissQRBill.OrderPlaced.StoreOwnerNotification.ReferenceType%}";
+    public static string TokenReferenceType => "MelveVo.SwissQRBill.OrderPlaced.StoreOwnerNotification.ReferenceType";
 
-    public static string TokenAmount => "{%MelveVo.SwissQRBill.OrderPlaced.StoreOwnerNotification.Amount%}";
+    public static string TokenAmount => "MelveVo.SwissQRBill.OrderPlaced.StoreOwnerNotification.Amount";
 
-    public static string TokenCurrency => "{%MelveVo.SwissQRBill.OrderPlaced.StoreOwnerNotification.Currency%}";
+    public static string TokenCurrency => "MelveVo.SwissQRBill.OrderPlaced.StoreOwnerNotification.Currency";
 
-    public static string TokenCreditor => "{%MelveVo.SwissQRBill.OrderPlaced.StoreOwnerNotification.Creditor%}";
+    public static string TokenCreditor => "MelveVo.SwissQRBill.OrderPlaced.StoreOwnerNotification.Creditor";
 
-    public static string TokenMessage => "{%MelveVo.SwissQRBill.OrderPlaced.StoreOwnerNotification.Message%}";
+    public static string TokenMessage => "MelveVo.SwissQRBill.OrderPlaced.StoreOwnerNotification.Message";
 
-    public static string TokenPdfUrl => "{%MelveVo.SwissQRBill.OrderPlaced.StoreOwnerNotification.PdfAttachmentLink%}";
+    public static string TokenPdfUrl => "MelveVo.SwissQRBill.OrderPlaced.StoreOwnerNotification.PdfAttachmentLink";
 
     public static string[] AllTokens => new[]
     {
         TokenIban, TokenReference, TokenReferenceType, TokenAmount, TokenCurrency,
         TokenCreditor, TokenMessage, TokenPdfUrl,
-    };
+    }.Select(token => $"%{token}%").ToArray();
 
     #endregion
 
@@ -144,6 +162,10 @@ public static class SwissQRBillDefaults
     public static string SampleDebtorTown => "Basel";
 
     public static string SampleDebtorCountryCode => "CH";
+
+    public static string MessageTokenOrderNumber => "{{OrderNumber}}";
+
+    public static string MessageTokenStoreName => "{{StoreName}}";
 
     public static string DefaultMessageTemplate => "Purchase {{OrderNumber}} — thank you!";
     #endregion

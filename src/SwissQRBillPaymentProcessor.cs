@@ -365,7 +365,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment
         /// </summary>
         public override string GetConfigurationPageUrl()
         {
-            return $"{_webHelper.GetStoreLocation()}Admin/SwissQRBillPayment/Configure";
+            return $"{_webHelper.GetStoreLocation()}Admin/SwissQRBillPaymentSettings/Configure";
         }
 
         #endregion

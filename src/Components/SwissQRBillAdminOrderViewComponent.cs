@@ -70,14 +70,14 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Components
                 var model = new AdminOrderQRBillModel
                 {
                     OrderId = order.Id,
-                    DownloadUrl = Url.Action("Download", "SwissQRBillAdmin", new { area = "Admin", id = order.Id }),
-                    ResendUrl = Url.Action("Resend", "SwissQRBillAdmin", new { area = "Admin", id = order.Id }),
+                    DownloadUrl = Url.Action("DownloadPdf", "SwissQRBillPaymentSettings", new { area = "Admin", id = order.Id }),
+                    ResendUrl = Url.Action("ResendEmail", "SwissQRBillPaymentSettings", new { area = "Admin", id = order.Id }),
                     CanResend = await _permissionService.AuthorizeAsync(StandardPermissionProvider.ManageOrders),
                     IsPaid = order.PaymentStatus == Nop.Core.Domain.Payments.PaymentStatus.Paid
                 };
 
                 if (string.Equals(widgetZone, AdminWidgetZones.OrderDetailsButtons, StringComparison.InvariantCultureIgnoreCase))
-                    return View(PluginLog.Folder + "/AdminOrderActions", model);
+                    return View(PluginLog.Folder + "/Views/AdminOrderActions.cshtml", model);
 
                 // Full bill details only appear / get computed on the info-block widget.
                 var data = await _swissQRBillService.BuildBillAsync(order, settings: null);
@@ -102,7 +102,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Components
                 model.HideBlockAttributeName = HideBlockAttrName;
                 model.HideBlock = await _genericAttributeService.GetAttributeAsync<bool>(customer, HideBlockAttrName);
 
-                return View(PluginLog.Folder + "/AdminOrderQRBillBlock", model);
+                return View(PluginLog.Folder + "/Views/AdminOrderQRBillBlock.cshtml", model);
             }
             catch (Exception exc)
             {

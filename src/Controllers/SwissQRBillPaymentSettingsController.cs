@@ -193,7 +193,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Controllers
             settings.CreditorTown = Trim(model.CreditorTown);
             settings.CreditorCountryCode = Trim(model.CreditorCountryCode).ToUpperInvariant();
             settings.ReferenceType = ToEnum(model.ReferenceTypeId, ReferenceType.CreditorReference);
-            settings.ReferencePrefix = Regex.Replace(model.ReferencePrefix ?? string.Empty, @"[^0-9A-Z]", string.Empty).ToUpperInvariant();
+            settings.ReferencePrefix = Regex.Replace((model.ReferencePrefix ?? string.Empty).ToUpperInvariant(), @"[^0-9A-Z]", string.Empty);
             settings.MessageTemplate = (model.MessageTemplate ?? string.Empty).Replace('<', ' ').Replace('>', ' ').Trim();
             if (string.IsNullOrWhiteSpace(settings.MessageTemplate))
                 settings.MessageTemplate = SwissQRBillDefaults.DefaultMessageTemplate;
@@ -260,12 +260,12 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Controllers
             {
                 var sampleReference = _swissQRBillService.CreateReference(settings, SwissQRBillDefaults.SampleOrderId);
                 model.SampleReference = string.IsNullOrEmpty(sampleReference)
-                    ? "ConfigurationModel.Reference.Plain"
+                    ? await GetPluginResourceAsync("ConfigurationModel.Reference.Plain")
                     : _swissQRBillService.FormatReference(sampleReference, SwissQRBillReferenceHelper.GetReferenceTypeCode(settings.ReferenceType));
             }
             catch
             {
-                model.SampleReference = "ConfigurationModel.Reference.Plain";
+                model.SampleReference = await GetPluginResourceAsync("ConfigurationModel.Reference.Plain");
             }
 
             //preview of the payment part if the settings are complete

@@ -19,9 +19,9 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Helpers
         /// </summary>
         private static readonly int[] Table = { 0, 9, 4, 6, 8, 2, 7, 1, 3, 5 };
 
-        private static readonly Regex SwissOrLiechtensteinIbanRegex = new Regex("", RegexOptions.Compiled);
-        private static readonly Regex QrReferencePrefixRegex = new Regex("", RegexOptions.Compiled);
-        private static readonly Regex CreditorReferencePrefixRegex = new Regex("", RegexOptions.Compiled);
+        private static readonly Regex SwissOrLiechtensteinIbanRegex = new Regex("^(CH|LI)[0-9]{7}[0-9A-Z]{12}$", RegexOptions.Compiled);
+        private static readonly Regex QrReferencePrefixRegex = new Regex("^[0-9]{0," + SwissQRBillDefaults.QrReferencePrefixMaxLength + "}$", RegexOptions.Compiled);
+        private static readonly Regex CreditorReferencePrefixRegex = new Regex("^[A-Z0-9]{0," + SwissQRBillDefaults.CreditorReferencePrefixMaxLength + "}$", RegexOptions.Compiled);
 
         public const string ReferenceTypeQrr = "QRR";
         public const string ReferenceTypeScor = "SCOR";

@@ -336,7 +336,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Services
                 {
                     await this.AddOrderNoteAsync(order,
                         $"{PluginLog.SystemName} ===> The Swiss QR-Bill has been sent " +
-                        (attachmentFilePath == null ? "with the PDF attached " : "") +
+                        (attachmentFilePath != null ? "with the PDF attached " : "") +
                         $"to {toEmail} (queued email ID(s): {string.Join(", ", queuedEmailIds)}).");
                 }
 
@@ -416,7 +416,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Services
             {
             }
 
-            return storeUrl.TrimEnd('/') + "/" + SwissQRBillDefaults.PdfPath + order.OrderGuid.ToString();
+            return storeUrl.TrimEnd('/') + "/" + SwissQRBillDefaults.PdfPath + "/" + order.OrderGuid + ".pdf";
         }
 
         /// <summary>

@@ -5,6 +5,6 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Infrastructure.Cache
     public class ModelCacheEventConsumer
     {
         public const string THEMES_PATH = "MelveVo.Themes_Path-{0}-{1}";
-        public static CacheKey THEMES_PATH_CacheKey => new CacheKey("MelveVo.THEMES_PATH");
+        public static CacheKey THEMES_PATH_CacheKey => new CacheKey(THEMES_PATH);
     }
 }
