@@ -128,9 +128,9 @@ static async Task SeedAsync(IServiceProvider services, string storeUrl)
     });
     await services.GetRequiredService<IRepository<Currency>>().InsertAsync(new[]
     {
-        new Currency { Name = "Swiss franc", CurrencyCode = "CHF", Rate = 1M },
-        new Currency { Name = "Euro", CurrencyCode = "EUR", Rate = 0.95M },
-        new Currency { Name = "US dollar", CurrencyCode = "USD", Rate = 1.25M }
+        new Currency { CurrencyCode = "CHF", Rate = 1M },
+        new Currency { CurrencyCode = "EUR", Rate = 0.95M },
+        new Currency { CurrencyCode = "USD", Rate = 1.25M }
     });
     await services.GetRequiredService<IRepository<Country>>().InsertAsync(new[]
     {
@@ -138,7 +138,7 @@ static async Task SeedAsync(IServiceProvider services, string storeUrl)
         new Country { Name = "Liechtenstein", TwoLetterIsoCode = "LI" },
         new Country { Name = "Germany", TwoLetterIsoCode = "DE" }
     });
-    var emailAccount = new EmailAccount { Email = "shop@example.com", DisplayName = "Demo store" };
+    var emailAccount = new EmailAccount { Email = "shop@example.com" };
     await services.GetRequiredService<IRepository<EmailAccount>>().InsertAsync(emailAccount);
     await services.GetRequiredService<IRepository<Customer>>().InsertAsync(new Customer { Email = "admin@example.com", FirstName = "Anna", LastName = "Admin" });
 

@@ -67,7 +67,6 @@ namespace Nop.Core.Domain.Directory
 
     public class Currency : BaseEntity
     {
-        public string Name { get; set; }
         public string CurrencyCode { get; set; }
 
         /// <summary>
@@ -109,7 +108,6 @@ namespace Nop.Core.Domain.Messages
     public class EmailAccount : BaseEntity
     {
         public string Email { get; set; }
-        public string DisplayName { get; set; }
     }
 
     public class EmailAccountSettings : ISettings
@@ -220,7 +218,6 @@ namespace Nop.Core.Domain.Orders
         public OrderStatus OrderStatus { get; set; }
         public Payments.PaymentStatus PaymentStatus { get; set; }
         public bool Deleted { get; set; }
-        public DateTime CreatedOnUtc { get; set; }
     }
 
     public class OrderNote : BaseEntity
@@ -275,6 +272,5 @@ namespace Nop.Core.Domain.Vendors
 {
     public class Vendor : BaseEntity
     {
-        public string Name { get; set; }
     }
 }

@@ -59,8 +59,6 @@ namespace Nop.Services.Payments
 
     public class ProcessPaymentRequest
     {
-        public Guid OrderGuid { get; set; }
-        public decimal OrderTotal { get; set; }
     }
 
     public class PostProcessPaymentRequest

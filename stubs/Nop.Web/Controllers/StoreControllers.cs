@@ -156,11 +156,10 @@ namespace Nop.Web.Controllers
                 CurrencyRate = currency.Rate,
                 OrderTotal = total / currency.Rate,
                 PaymentMethodSystemName = Plugin.PluginDescriptor.SystemName,
-                OrderStatus = OrderStatus.Pending,
-                CreatedOnUtc = DateTime.UtcNow
+                OrderStatus = OrderStatus.Pending
             };
 
-            var result = await PaymentMethodPlugin.ProcessPaymentAsync(new ProcessPaymentRequest { OrderGuid = order.OrderGuid, OrderTotal = order.OrderTotal });
+            var result = await PaymentMethodPlugin.ProcessPaymentAsync(new ProcessPaymentRequest());
             if (!result.Success)
             {
                 foreach (var error in result.Errors)
