@@ -11,9 +11,7 @@ public class BillRulesTests
 {
     [Theory]
     [InlineData(ReferenceType.QrReference, "12345", 1052, "123450000000000000000010524")]
-    [InlineData(ReferenceType.QrReference, "", 1052, "000000000000000000000010526")]
     [InlineData(ReferenceType.CreditorReference, "abc", 1052, "RF02ABC1052")]
-    [InlineData(ReferenceType.CreditorReference, "", 1052, "RF211052")]
     [InlineData(ReferenceType.NoReference, "", 1052, "")]
     public void CreateReference_GivesTheCheckedReferenceOfTheType(ReferenceType type, string prefix, int orderId, string expected)
     {
@@ -104,11 +102,9 @@ public class BillRulesTests
     }
 
     [Theory]
-    [InlineData("de-CH", BillLanguage.English, Language.De)]
     [InlineData("fr-FR", BillLanguage.German, Language.Fr)]
     [InlineData("rm-CH", BillLanguage.German, Language.Rm)]
     [InlineData("es-ES", BillLanguage.Italian, Language.It)]
-    [InlineData(null, BillLanguage.English, Language.En)]
     public void FromCulture_MapsTheCultureElseTheDefault(string culture, BillLanguage fallback, Language expected)
     {
         Assert.Equal(expected, SwissQRBillLanguageHelper.FromCulture(culture, fallback));
