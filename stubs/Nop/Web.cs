@@ -35,8 +35,7 @@ namespace Nop.Web.Framework.Controllers
             foreach (var language in await languageService.GetAllLanguagesAsync(true))
             {
                 var locale = new TLocalizedModelLocal { LanguageId = language.Id };
-                if (configure != null)
-                    await configure(locale, locale.LanguageId);
+                await configure(locale, locale.LanguageId);
                 locales.Add(locale);
             }
         }

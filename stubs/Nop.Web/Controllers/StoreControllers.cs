@@ -56,7 +56,7 @@ namespace Nop.Web.Controllers
             return await RenderComponentAsync(widget.GetWidgetViewComponent(widgetZone), new { widgetZone, additionalData });
         }
 
-        protected IActionResult Widgets(string title, params string[] html)
+        protected IActionResult Widgets(string title, string html)
         {
             ViewBag.Title = title;
             return View("~/Views/Shared/Widgets.cshtml", html);

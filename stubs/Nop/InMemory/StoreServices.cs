@@ -101,24 +101,19 @@ namespace Nop.Core
     public class WebHelper : IWebHelper
     {
         private readonly IHttpContextAccessor _httpContextAccessor;
-        private readonly IStoreContext _storeContext;
 
-        public WebHelper(IHttpContextAccessor httpContextAccessor, IStoreContext storeContext)
+        public WebHelper(IHttpContextAccessor httpContextAccessor)
         {
             _httpContextAccessor = httpContextAccessor;
-            _storeContext = storeContext;
         }
 
         /// <summary>
-        /// The URL of the store as the request reached it, else the store's own URL
+        /// The URL of the store as the request reached it
         /// </summary>
         public string GetStoreLocation()
         {
-            var request = _httpContextAccessor.HttpContext?.Request;
-            var location = request != null
-                ? $"{request.Scheme}://{request.Host}{request.PathBase}"
-                : _storeContext.GetCurrentStoreAsync().GetAwaiter().GetResult()?.Url ?? "";
-            return location.TrimEnd('/') + "/";
+            var request = _httpContextAccessor.HttpContext.Request;
+            return $"{request.Scheme}://{request.Host}{request.PathBase}/";
         }
     }
 }
