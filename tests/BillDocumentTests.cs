@@ -15,6 +15,7 @@ public class BillDocumentTests
     public async Task OrderRoutes_AnswerThePdfAndTheSvg()
     {
         using var store = await new Store().ConfigureAsync();
+        await store.PostAsync("/Home/SetLanguage", ("languageId", "2"));
         var order = await store.PlaceOrderAsync();
 
         var pdf = await store.Client.GetAsync($"/MelveVo/SwissQRBillPayment/Pdf/{order.OrderGuid}.pdf");
@@ -24,7 +25,7 @@ public class BillDocumentTests
         var svg = await store.Client.GetAsync($"/Plugin.SwissQRBillPayment/Svg?orderGuid={order.OrderGuid}");
         Assert.Equal("image/svg+xml", svg.Content.Headers.ContentType.MediaType);
         Assert.Equal("inline", svg.Content.Headers.ContentDisposition.DispositionType);
-        Assert.Contains("<svg", await svg.Content.ReadAsStringAsync());
+        Assert.Contains("Zahlteil", await svg.Content.ReadAsStringAsync());
     }
 
     [Fact]

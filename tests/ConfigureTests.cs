@@ -43,7 +43,7 @@ public class ConfigureTests
     {
         using var store = await new Store().InstallAsync();
 
-        var page = await (await store.PostAsync(Url, Form())).Content.ReadAsStringAsync();
+        var page = await (await store.PostAsync(Url, Form(("SkipPaymentInfo", "true")))).Content.ReadAsStringAsync();
 
         Assert.Contains("The settings have been saved.", page);
         Assert.Contains("<svg", page);
@@ -51,6 +51,7 @@ public class ConfigureTests
         var settings = await scope.ServiceProvider.GetRequiredService<ISettingService>().LoadSettingAsync<SwissQRBillPaymentSettings>();
         Assert.Equal(("CH9300762011623852957", "AB1", 2.5M), (settings.Iban, settings.ReferencePrefix, settings.AdditionalFee));
         Assert.Contains("Pay within 30 days", await store.GetAsync("/Checkout/PaymentInfo"));
+        Assert.DoesNotContain("/Checkout/PaymentInfo", await store.GetAsync("/Checkout/PaymentMethod"));
     }
 
     [Fact]

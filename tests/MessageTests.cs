@@ -2,7 +2,6 @@ using MelveVo.Plugin.Payments.SwissQRBillPayment;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Messages;
 using Nop.Core.Domain.Orders;
-using Nop.Core.Events;
 using Nop.Services.Messages;
 
 namespace SwissQRBillPayment.Tests;
@@ -64,12 +63,11 @@ public class MessageTests
     public async Task TemplateEditor_IsOfferedTheTokensAsTheTemplateWritesThem()
     {
         using var store = await new Store().InstallAsync();
-        using var scope = store.Services.CreateScope();
-        var tokensAdded = new AdditionalTokensAddedEvent { TokenGroups = new[] { TokenGroupNames.OrderTokens } };
 
-        await scope.ServiceProvider.GetRequiredService<IEventPublisher>().PublishAsync(tokensAdded);
+        var page = await store.GetAsync("/Admin/MessageTemplate/List");
 
-        Assert.Contains("%MelveVo.SwissQRBill.OrderPlaced.StoreOwnerNotification.IBAN%", tokensAdded.AdditionalTokens);
+        Assert.Contains($"<h2>{SwissQRBillDefaults.MessageTemplateName}</h2>", page);
+        Assert.Contains("%MelveVo.SwissQRBill.OrderPlaced.StoreOwnerNotification.IBAN%", page[page.IndexOf("class=\"tokens\"")..]);
         Assert.Contains("%MelveVo.SwissQRBill.OrderPlaced.StoreOwnerNotification.IBAN%", SwissQRBillDefaults.MessageTemplateBody);
     }
 }

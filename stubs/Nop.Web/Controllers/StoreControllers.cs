@@ -8,6 +8,7 @@ using Nop.Core;
 using Nop.Core.Domain.Cms;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Messages;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Events;
@@ -96,10 +97,15 @@ namespace Nop.Web.Controllers
         }
 
         [HttpPost]
-        public async Task<IActionResult> SetCurrency(int currencyId, string returnUrl)
+        public Task<IActionResult> SetCurrency(int currencyId, string returnUrl) => ChangeCustomerAsync(customer => customer.CurrencyId = currencyId, returnUrl);
+
+        [HttpPost]
+        public Task<IActionResult> SetLanguage(int languageId, string returnUrl) => ChangeCustomerAsync(customer => customer.LanguageId = languageId, returnUrl);
+
+        private async Task<IActionResult> ChangeCustomerAsync(Action<Customer> change, string returnUrl)
         {
             var customer = await Resolve<IWorkContext>().GetCurrentCustomerAsync();
-            customer.CurrencyId = currencyId;
+            change(customer);
             await Resolve<IRepository<Customer>>().UpdateAsync(customer);
             return LocalRedirect(string.IsNullOrEmpty(returnUrl) ? "/" : returnUrl);
         }
@@ -125,6 +131,7 @@ namespace Nop.Web.Controllers
             ViewBag.Hidden = await PaymentMethodPlugin.HidePaymentMethodAsync(cart);
             ViewBag.Fee = await PaymentMethodPlugin.GetAdditionalHandlingFeeAsync(cart);
             ViewBag.Description = await PaymentMethodPlugin.GetPaymentMethodDescriptionAsync();
+            ViewBag.SkipPaymentInfo = PaymentMethodPlugin.SkipPaymentInfo;
             return View(Plugin.PluginDescriptor);
         }
 
@@ -206,6 +213,29 @@ namespace Nop.Web.Areas.Admin.Controllers
             ViewBag.Buttons = await RenderWidgetZoneAsync(AdminWidgetZones.OrderDetailsButtons, model);
             ViewBag.Block = await RenderWidgetZoneAsync(AdminWidgetZones.OrderDetailsBlock, model);
             return View("~/Views/Admin/OrderEdit.cshtml", model);
+        }
+    }
+
+    [Area(Framework.AreaNames.ADMIN)]
+    public class MessageTemplateController : Web.Controllers.StoreController
+    {
+        /// <summary>
+        /// The start's own order message tokens, as its message token provider adds them
+        /// </summary>
+        private static readonly string[] OrderTokens =
+            { "%Store.Name%", "%Store.URL%", "%Store.Email%", "%Order.OrderNumber%", "%Order.OrderTotal%", "%Customer.Email%", "%Customer.FullName%" };
+
+        /// <summary>
+        /// The message templates with their localized subjects and bodies, and the tokens the template editor allows in order messages
+        /// </summary>
+        public async Task<IActionResult> List()
+        {
+            var tokensAdded = new AdditionalTokensAddedEvent { TokenGroups = new[] { TokenGroupNames.OrderTokens } };
+            await Resolve<IEventPublisher>().PublishAsync(tokensAdded);
+            ViewBag.Tokens = OrderTokens.Concat(tokensAdded.AdditionalTokens).ToList();
+            ViewBag.Languages = Resolve<IRepository<Language>>().Table.ToDictionary(l => l.Id, l => l.LanguageCulture);
+            ViewBag.Locales = Resolve<IRepository<LocalizedProperty>>().Table.Where(lp => lp.LocaleKeyGroup == nameof(MessageTemplate)).ToList();
+            return View("~/Views/Admin/MessageTemplateList.cshtml", Resolve<IRepository<MessageTemplate>>().Table.ToList());
         }
     }
 }
