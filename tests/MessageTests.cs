@@ -15,12 +15,14 @@ public class MessageTests
     public async Task PlacedOrder_QueuesTheQrBillEmailWithThePdfAndTheTokensReplaced()
     {
         using var store = await new Store().ConfigureAsync();
+        store.Table<MessageTemplate>().Single().Body += $"%{SwissQRBillDefaults.TokenCreditor}%";
 
         var order = await store.PlaceOrderAsync();
 
         var email = Assert.Single(store.Table<QueuedEmail>());
         Assert.Equal("susan@example.com", email.To);
         Assert.Contains("CH93 0076 2011 6238 5295 7", email.Body);
+        Assert.Contains("Demo AG<br />Bahnhofstrasse 1<br />", email.Body);
         Assert.Contains(string.Join(" ", order.AuthorizationTransactionId.Chunk(4).Select(c => new string(c))), email.Body);
         Assert.DoesNotContain("%MelveVo.SwissQRBill.OrderPlaced.StoreOwnerNotification.IBAN%", email.Body);
         Assert.Equal($"QR_{order.CustomOrderNumber}.pdf", email.AttachmentFileName);

@@ -227,7 +227,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Services
                 new Token(SwissQRBillDefaults.TokenReferenceType, hasBill ? data.ReferenceTypeCode : ""),
                 new Token(SwissQRBillDefaults.TokenAmount, hasBill ? this.swissQRBillService.FormatAmount(data.Amount) : ""),
                 new Token(SwissQRBillDefaults.TokenCurrency, hasBill ? data.Currency : ""),
-                new Token(SwissQRBillDefaults.TokenCreditor, hasBill ? string.Join("<br />", data.CreditorLines) : ""),
+                new Token(SwissQRBillDefaults.TokenCreditor, hasBill ? string.Join("<br />", data.CreditorLines.Select(System.Net.WebUtility.HtmlEncode)) : "", true),
                 new Token(SwissQRBillDefaults.TokenMessage, hasBill ? data.Message : ""),
                 new Token(SwissQRBillDefaults.TokenPdfUrl, hasBill ? await this.GetPdfUrlAsync(order) : "", true)
             };

@@ -293,8 +293,8 @@ public class SwissQRBillService : ISwissQRBillService
         bill.Format = new BillFormat(bill.Format)
         {
             OutputSize = data.PdfOutputSize == PdfOutputSize.QrBillOnly
-                ? OutputSize.QrBillExtraSpace
-                : OutputSize.QrBillOnly,
+                ? OutputSize.QrBillOnly
+                : OutputSize.QrBillExtraSpace,
             GraphicsFormat = GraphicsFormat.PDF,
             SeparatorType = SeparatorType.DashedLineWithScissors
         };
@@ -425,7 +425,7 @@ public class SwissQRBillService : ISwissQRBillService
 
         var finalBill = validation.CleanedBill ?? result;
 
-        data.Bill = result;
+        data.Bill = finalBill;
         data.Iban = iban;
         data.IsQrIban = SwissQRBillReferenceHelper.IsQrIban(iban);
         data.Reference = actualReference;
@@ -437,7 +437,7 @@ public class SwissQRBillService : ISwissQRBillService
         data.Message = finalBill.UnstructuredMessage ?? cleanMessage ?? "";
         data.CreditorLines = SwissQRBillAddressMapper.FormatLines(finalBill.Creditor ?? result.Creditor, localCountryCode);
         data.PdfOutputSize = settings.PdfOutputSize;
-        data.QrText = QRBill.EncodeQrCodeText(result);
+        data.QrText = QRBill.EncodeQrCodeText(finalBill);
     }
 
     private async Task TraceBillAsync(SwissQRBillPaymentSettings? settings, string title, SwissQRBillData data)
