@@ -17,9 +17,9 @@ public static class SwissQRBillDefaults
 
     #region Plugin
 
-    public static string SystemName => PluginLog.SystemName;
+    public static string SystemName => PluginInfo.SystemName;
 
-    public static string PluginName => PluginLog.SystemName;
+    public static string PluginName => PluginInfo.SystemName;
 
     #endregion
 

@@ -36,7 +36,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment
             eventMessage.SystemWarnings.Add(new SystemWarningModel
             {
                 Level = SystemWarningLevel.CopyrightRemovalKey,
-                Text = $"{PluginLog.SystemName} (по пересчету особенностей): {messageAboutLicence}",
+                Text = $"{PluginInfo.SystemName} (по пересчету особенностей): {messageAboutLicence}",
                 DontEncode = true
             });
         }

@@ -26,7 +26,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment
         {
             if (_filePath == null)
             {
-                var systemName = PluginLog.SystemName.Replace(" ", "");
+                var systemName = PluginInfo.SystemName.Replace(" ", "");
                 if (systemName.Length == 0)
                 {
                     systemName = "SwissShipmentCalculator";

@@ -15,7 +15,7 @@ public class InstallTests
     private const string PaymentMethodDescription = "MelveVo.Plugin.Payments.SwissQRBillPayment.PaymentMethodDescription";
 
     private static bool IsActive(Store store, string list) =>
-        store.Table<Setting>().Single(s => s.Name == list).Value.Contains(PluginLog.SystemName);
+        store.Table<Setting>().Single(s => s.Name == list).Value.Contains(PluginInfo.SystemName);
 
     [Fact]
     public async Task Install_AddsResourcesSettingsActivationAndTemplate()

@@ -64,7 +64,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Components
                 var order = await _orderService.GetOrderByIdAsync(orderModel.Id);
                 if (order is null || order.Deleted)
                     return Content("");
-                if (!string.Equals(order.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.InvariantCultureIgnoreCase))
+                if (!string.Equals(order.PaymentMethodSystemName, PluginInfo.SystemName, StringComparison.InvariantCultureIgnoreCase))
                     return Content("");
 
                 var model = new AdminOrderQRBillModel
@@ -77,7 +77,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Components
                 };
 
                 if (string.Equals(widgetZone, AdminWidgetZones.OrderDetailsButtons, StringComparison.InvariantCultureIgnoreCase))
-                    return View(PluginLog.Folder + "/Views/AdminOrderActions.cshtml", model);
+                    return View(PluginInfo.Folder + "/Views/AdminOrderActions.cshtml", model);
 
                 // Full bill details only appear / get computed on the info-block widget.
                 var data = await _swissQRBillService.BuildBillAsync(order, settings: null);
@@ -102,11 +102,11 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Components
                 model.HideBlockAttributeName = HideBlockAttrName;
                 model.HideBlock = await _genericAttributeService.GetAttributeAsync<bool>(customer, HideBlockAttrName);
 
-                return View(PluginLog.Folder + "/Views/AdminOrderQRBillBlock.cshtml", model);
+                return View(PluginInfo.Folder + "/Views/AdminOrderQRBillBlock.cshtml", model);
             }
             catch (Exception exc)
             {
-                await _logger.ErrorAsync($"{PluginLog.SystemName} SwissQRBillAdminOrder::GetBillData({widgetZone})-Exception: {exc.Message}", exc);
+                await _logger.ErrorAsync($"{PluginInfo.SystemName} SwissQRBillAdminOrder::GetBillData({widgetZone})-Exception: {exc.Message}", exc);
                 return Content("");
             }
         }

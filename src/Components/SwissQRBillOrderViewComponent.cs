@@ -84,7 +84,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Components
                     return Content("");
 
                 // Only for Swiss QR bill orders
-                if (!string.Equals(order.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.InvariantCultureIgnoreCase))
+                if (!string.Equals(order.PaymentMethodSystemName, PluginInfo.SystemName, StringComparison.InvariantCultureIgnoreCase))
                     return Content("");
 
                 var customer = await _workContext.GetCurrentCustomerAsync();
@@ -102,7 +102,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Components
                 var data = await _swissQRBillService.BuildBillAsync(order, settings);
                 if (data.HasError)
                 {
-                    await LogDebugAsync($"{PluginLog.SystemName} SwissQRBillOrder {widgetZone} order {order.Id} skipped: {data.Error}");
+                    await LogDebugAsync($"{PluginInfo.SystemName} SwissQRBillOrder {widgetZone} order {order.Id} skipped: {data.Error}");
                     return Content("");
                 }
 
@@ -124,14 +124,14 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Components
                 };
 
                 if (_showDebugInfo)
-                    await LogDebugAsync($"{PluginLog.SystemName} SwissQRBillOrder {widgetZone} order {order.Id}: block rendered, svgUrl={model.SvgUrl}, pdfUrl={model.PdfUrl}");
+                    await LogDebugAsync($"{PluginInfo.SystemName} SwissQRBillOrder {widgetZone} order {order.Id}: block rendered, svgUrl={model.SvgUrl}, pdfUrl={model.PdfUrl}");
 
                 var viewPath = await ResolveViewPathHelper.GetViewPathAsync("OrderQRBillBlock");
                 return View(viewPath, model);
             }
             catch (Exception exc)
             {
-                await _logger.ErrorAsync($"{PluginLog.SystemName} SwissQRBillOrder::GetBillData({widgetZone})-Exception: {exc.Message}", exc);
+                await _logger.ErrorAsync($"{PluginInfo.SystemName} SwissQRBillOrder::GetBillData({widgetZone})-Exception: {exc.Message}", exc);
                 return Content("");
             }
         }

@@ -117,7 +117,7 @@ public class SwissQRBillPaymentController : BasePluginController
         var order = orderGuid == Guid.Empty ? null : await _orderService.GetOrderByGuidAsync(orderGuid);
 
         return order is { Deleted: false } &&
-            string.Equals(order.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.InvariantCultureIgnoreCase)
+            string.Equals(order.PaymentMethodSystemName, PluginInfo.SystemName, StringComparison.InvariantCultureIgnoreCase)
                 ? order
                 : null;
     }

@@ -118,7 +118,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Controllers
         /// </summary>
         private string AdminViewPath(string viewName)
         {
-            return PluginLog.Folder + "/Views/" + viewName + ".cshtml";
+            return PluginInfo.Folder + "/Views/" + viewName + ".cshtml";
         }
 
         /// <summary>
@@ -545,7 +545,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Controllers
                 return AccessDeniedView();
 
             var order = await _orderService.GetOrderByIdAsync(id);
-            if (order == null || order.Deleted || !string.Equals(order.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.InvariantCultureIgnoreCase))
+            if (order == null || order.Deleted || !string.Equals(order.PaymentMethodSystemName, PluginInfo.SystemName, StringComparison.InvariantCultureIgnoreCase))
                 return RedirectToAction("List", "Order", new { area = AreaNames.ADMIN });
 
             var data = await _swissQRBillService.BuildBillAsync(order, null);
@@ -581,7 +581,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Controllers
                 return AccessDeniedView();
 
             var order = await _orderService.GetOrderByIdAsync(id);
-            if (order == null || order.Deleted || !string.Equals(order.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.InvariantCultureIgnoreCase))
+            if (order == null || order.Deleted || !string.Equals(order.PaymentMethodSystemName, PluginInfo.SystemName, StringComparison.InvariantCultureIgnoreCase))
                 return RedirectToAction("List", "Order", new { area = AreaNames.ADMIN });
 
             var data = await _swissQRBillService.BuildBillAsync(order, null);

@@ -35,10 +35,10 @@ public class ResolveViewPathHelper
                 path = "Views/" + file;
                 if(!fileProvider.FileExists(fileProvider.MapPath(path)))
                 {
-                    path = PluginLog.Folder + "/Themes/" + currentThemeName + "/Views/" + file;
+                    path = PluginInfo.Folder + "/Themes/" + currentThemeName + "/Views/" + file;
                     if(!fileProvider.FileExists(fileProvider.MapPath(path)))
                     {
-                        path = PluginLog.Folder + "/Views/" + file;
+                        path = PluginInfo.Folder + "/Views/" + file;
                     }
                 }
             }

@@ -245,7 +245,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Services
         {
             List<int> queuedEmailIds = new();
 
-            if (order == null || !string.Equals(order.PaymentMethodSystemName, PluginLog.SystemName,
+            if (order == null || !string.Equals(order.PaymentMethodSystemName, PluginInfo.SystemName,
                 StringComparison.InvariantCultureIgnoreCase))
             {
                 return queuedEmailIds;
@@ -264,7 +264,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Services
                 SwissQRBillData data = await this.swissQRBillService.BuildBillAsync(order, settings);
                 if (data.HasError)
                 {
-                    await this.LogAsync(settings, $"{PluginLog.SystemName} ===> Order {order.Id}: Swiss QR-Bill could not be calculated: {data.Error}");
+                    await this.LogAsync(settings, $"{PluginInfo.SystemName} ===> Order {order.Id}: Swiss QR-Bill could not be calculated: {data.Error}");
                     return queuedEmailIds;
                 }
 
@@ -275,7 +275,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Services
 
                 if (!messageTemplates.Any())
                 {
-                    await this.LogAsync(settings, $"{PluginLog.SystemName} ===> Order {order.Id}: No active message template '{SwissQRBillDefaults.MessageTemplateName}' found for store {store.Id}.");
+                    await this.LogAsync(settings, $"{PluginInfo.SystemName} ===> Order {order.Id}: No active message template '{SwissQRBillDefaults.MessageTemplateName}' found for store {store.Id}.");
                     return queuedEmailIds;
                 }
 
@@ -283,7 +283,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Services
                 string toEmail = billingAddress?.Email;
                 if (string.IsNullOrWhiteSpace(toEmail))
                 {
-                    await this.LogAsync(settings, $"{PluginLog.SystemName} ===> Order {order.Id}: No email address found for the billing address. The Swiss QR-Bill has not been sent.");
+                    await this.LogAsync(settings, $"{PluginInfo.SystemName} ===> Order {order.Id}: No email address found for the billing address. The Swiss QR-Bill has not been sent.");
                     return queuedEmailIds;
                 }
 
@@ -302,7 +302,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Services
                 {
                     attachmentFilePath = null;
                     attachmentFileName = null;
-                    await this.logger.ErrorAsync($"{PluginLog.SystemName} ===> Order {order.Id}: The Swiss QR-Bill PDF could not be attached to the email. {exc.Message}", exc);
+                    await this.logger.ErrorAsync($"{PluginInfo.SystemName} ===> Order {order.Id}: The Swiss QR-Bill PDF could not be attached to the email. {exc.Message}", exc);
                 }
 
                 IList<Token> pluginTokens = await this.GetPluginTokensAsync(order, data);
@@ -335,17 +335,17 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Services
                 if (queuedEmailIds.Any())
                 {
                     await this.AddOrderNoteAsync(order,
-                        $"{PluginLog.SystemName} ===> The Swiss QR-Bill has been sent " +
+                        $"{PluginInfo.SystemName} ===> The Swiss QR-Bill has been sent " +
                         (attachmentFilePath != null ? "with the PDF attached " : "") +
                         $"to {toEmail} (queued email ID(s): {string.Join(", ", queuedEmailIds)}).");
                 }
 
-                await this.LogAsync(settings, $"{PluginLog.SystemName} ===> Order {order.Id}: SendQrBillEmailAsync(resend: {resend}) => to: {toEmail}; languageId: {languageId}; attachment: {attachmentFilePath}; queuedEmailIds: {string.Join(", ", queuedEmailIds)}");
+                await this.LogAsync(settings, $"{PluginInfo.SystemName} ===> Order {order.Id}: SendQrBillEmailAsync(resend: {resend}) => to: {toEmail}; languageId: {languageId}; attachment: {attachmentFilePath}; queuedEmailIds: {string.Join(", ", queuedEmailIds)}");
             }
             catch (Exception exc)
             {
-                await this.logger.ErrorAsync($"{PluginLog.SystemName} ===> Order {order.Id}: An exception occurred while sending the Swiss QR-Bill email. {exc.Message}", exc);
-                await this.LogAsync(settings, $"{PluginLog.SystemName} ===> Order {order.Id}: SendQrBillEmailAsync() => Exception: {exc}");
+                await this.logger.ErrorAsync($"{PluginInfo.SystemName} ===> Order {order.Id}: An exception occurred while sending the Swiss QR-Bill email. {exc.Message}", exc);
+                await this.LogAsync(settings, $"{PluginInfo.SystemName} ===> Order {order.Id}: SendQrBillEmailAsync() => Exception: {exc}");
             }
 
             return queuedEmailIds;
@@ -494,7 +494,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Services
                     return null;
                 }
 
-                string resourceFolderPath = this.fileProvider.MapPath(PluginLog.Folder + "");
+                string resourceFolderPath = this.fileProvider.MapPath(PluginInfo.Folder + "");
                 if (!this.fileProvider.DirectoryExists(resourceFolderPath))
                 {
                     return null;

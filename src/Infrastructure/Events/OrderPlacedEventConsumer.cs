@@ -59,7 +59,7 @@ public class OrderPlacedEventConsumer : IConsumer<OrderPlacedEvent>
     public async Task HandleEventAsync(OrderPlacedEvent eventMessage)
     {
         //check if our plugin is active
-        if (eventMessage?.Order is not Order order || !string.Equals(order.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.InvariantCultureIgnoreCase))
+        if (eventMessage?.Order is not Order order || !string.Equals(order.PaymentMethodSystemName, PluginInfo.SystemName, StringComparison.InvariantCultureIgnoreCase))
             return;
 
         SwissQRBillPaymentSettings? swissQrBillPaymentSettings = null;

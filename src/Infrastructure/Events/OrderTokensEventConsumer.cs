@@ -42,7 +42,7 @@ public class OrderTokensEventConsumer :
             return;
 
         //is the order handled by our plugin?
-        if (!string.Equals(order.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.InvariantCultureIgnoreCase))
+        if (!string.Equals(order.PaymentMethodSystemName, PluginInfo.SystemName, StringComparison.InvariantCultureIgnoreCase))
             return;
 
         //are the plugin tokens already added?

@@ -1,6 +1,6 @@
 namespace MelveVo.Plugin.Payments.SwissQRBillPayment
 {
-    public static class PluginLog
+    public static class PluginInfo
     {
         public static string SystemName => "Payments.SwissQRBillPayment";
         public static string SystemName2 { get { return "SwissShipmentPaymentMsg"; } }
