@@ -39,7 +39,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment
         private readonly ILogger _logger;
         private readonly SwissQRBillPaymentSettings _paymentSettings;
         private readonly bool _apiDebug;
-        private readonly ZENDATRALogger? _logZENDATRA;
+        private readonly ZENDATRALogger? _zendatraLogger;
 
         public SwissQRBillPaymentProcessor(
             ILocalizationService localizationService,
@@ -65,7 +65,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment
             _logger = logger;
             _paymentSettings = swissQRBillPaymentSettings;
             _apiDebug = swissQRBillPaymentSettings.showDebugInfo;
-            _logZENDATRA = zendatraLogger;
+            _zendatraLogger = zendatraLogger;
         }
 
         /// <summary>
@@ -73,9 +73,9 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment
         /// </summary>
         private async Task PrintMessage(string message)
         {
-            if (_apiDebug && _logZENDATRA != null)
+            if (_apiDebug && _zendatraLogger != null)
             {
-                await _logZENDATRA.LogMessageAsync(message);
+                await _zendatraLogger.LogMessageAsync(message);
             }
         }
 

@@ -22,7 +22,7 @@ public class SwissQRBillPaymentController : BasePluginController
     private readonly IOrderService _orderService;
     private readonly ISwissQRBillService _swissQRBillService;
     private readonly bool _showDebugInfo;
-    private readonly ZENDATRALogger _logging;
+    private readonly ZENDATRALogger _zendatraLogger;
 
     #endregion
 
@@ -38,7 +38,7 @@ public class SwissQRBillPaymentController : BasePluginController
         _orderService = orderService;
         _swissQRBillService = swissQRBillService;
         _showDebugInfo = swissQRBillPaymentSettings.showDebugInfo;
-        _logging = zendatraLogger;
+        _zendatraLogger = zendatraLogger;
     }
 
     #endregion
@@ -136,8 +136,8 @@ public class SwissQRBillPaymentController : BasePluginController
     /// <returns>A task representing the asynchronous operation.</returns>
     private async Task LogMessageAsync(string message)
     {
-        if (_showDebugInfo && _logging != null)
-            await _logging.LogMessageAsync(message);
+        if (_showDebugInfo && _zendatraLogger != null)
+            await _zendatraLogger.LogMessageAsync(message);
     }
 
     #endregion
