@@ -77,7 +77,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment
 
         private static async Task ImportOrUpdateAsync(bool isUpdateIfFound)
         {
-            var localizationPath = $"{MelveVo.Plugin.Payments.SwissQRBillPayment.PluginInfo.Folder}/Localization";
+            var localizationPath = $"{PluginInfo.Folder}/Localization";
 
             var languageService = EngineContext.Current.Resolve<ILanguageService>();
             var localeStringResourceRepository = EngineContext.Current.Resolve<IRepository<LocaleStringResource>>();

@@ -298,7 +298,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment
             await _settingService.SaveSettingAsync(settings);
 
             // Add plugin as active payment method
-            var paymentSettings = Nop.Core.Infrastructure.EngineContext.Current.Resolve<Nop.Core.Domain.Payments.PaymentSettings>();
+            var paymentSettings = Nop.Core.Infrastructure.EngineContext.Current.Resolve<PaymentSettings>();
             if (!paymentSettings.ActivePaymentMethodSystemNames.Contains(PluginDescriptor.SystemName))
             {
                 paymentSettings.ActivePaymentMethodSystemNames.Add(PluginDescriptor.SystemName);
@@ -323,7 +323,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment
             await _settingService.DeleteSettingAsync<SwissQRBillPaymentSettings>();
 
             // Remove from payment methods
-            var paymentSettings = Nop.Core.Infrastructure.EngineContext.Current.Resolve<Nop.Core.Domain.Payments.PaymentSettings>();
+            var paymentSettings = Nop.Core.Infrastructure.EngineContext.Current.Resolve<PaymentSettings>();
             if (paymentSettings.ActivePaymentMethodSystemNames.Contains(PluginDescriptor.SystemName))
             {
                 paymentSettings.ActivePaymentMethodSystemNames.Remove(PluginDescriptor.SystemName);

@@ -14,6 +14,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Nop.Core;
 using Nop.Core.Caching;
+using Nop.Services;
 using Nop.Services.Configuration;
 using Nop.Services.Directory;
 using Nop.Services.Localization;
@@ -216,10 +217,10 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Controllers
         {
             model.ActiveStoreScopeConfiguration = storeScope;
 
-            model.ReferenceTypeValues = await Nop.Services.Extensions.ToSelectListAsync(ToEnum(model.ReferenceTypeId, ReferenceType.CreditorReference), true);
-            model.DefaultBillLanguageValues = await Nop.Services.Extensions.ToSelectListAsync(ToEnum(model.DefaultBillLanguageId, BillLanguage.German), true);
-            model.CharacterSetValues = await Nop.Services.Extensions.ToSelectListAsync(ToEnum(model.CharacterSetId, BillCharacterSet.Latin1Subset), true);
-            model.PdfOutputSizeValues = await Nop.Services.Extensions.ToSelectListAsync(ToEnum(model.PdfOutputSizeId, PdfOutputSize.A4Sheet), true);
+            model.ReferenceTypeValues = await ToEnum(model.ReferenceTypeId, ReferenceType.CreditorReference).ToSelectListAsync(true);
+            model.DefaultBillLanguageValues = await ToEnum(model.DefaultBillLanguageId, BillLanguage.German).ToSelectListAsync(true);
+            model.CharacterSetValues = await ToEnum(model.CharacterSetId, BillCharacterSet.Latin1Subset).ToSelectListAsync(true);
+            model.PdfOutputSizeValues = await ToEnum(model.PdfOutputSizeId, PdfOutputSize.A4Sheet).ToSelectListAsync(true);
 
             var selectedCountry = Trim(model.CreditorCountryCode).ToUpperInvariant();
             model.AvailableCountries = new List<SelectListItem>
@@ -280,8 +281,8 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Controllers
             {
                 //remove the XML header and the DTD which are not required for an image preview
                 var svg = Encoding.UTF8.GetString(_swissQRBillService.RenderSvg(sample));
-                svg = System.Text.RegularExpressions.Regex.Replace(svg, @"<\?xml[^>]*\?>", string.Empty, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                svg = System.Text.RegularExpressions.Regex.Replace(svg, @"<!DOCTYPE[^>]*>", string.Empty, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                svg = Regex.Replace(svg, @"<\?xml[^>]*\?>", string.Empty, RegexOptions.IgnoreCase);
+                svg = Regex.Replace(svg, @"<!DOCTYPE[^>]*>", string.Empty, RegexOptions.IgnoreCase);
                 model.PreviewSvg = svg.Trim();
             }
             catch (Exception exc)

@@ -199,7 +199,7 @@ public static class SwissQRBillAddressMapper
 
     private static bool IsEncodableText(string value)
     {
-        return !string.IsNullOrEmpty(value) && System.Linq.Enumerable.Any(value, char.IsLetterOrDigit);
+        return !string.IsNullOrEmpty(value) && value.Any(char.IsLetterOrDigit);
     }
 
     #endregion

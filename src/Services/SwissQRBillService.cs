@@ -71,8 +71,7 @@ public class SwissQRBillService : ISwissQRBillService
         var result = new List<string>();
         foreach (var problem in GetSettingsProblems(settings))
         {
-            var resourceKey = problem.Key;
-            var message = await GetResourceAsync(resourceKey);
+            var message = await GetResourceAsync(problem.Key);
             result.Add(problem.Parameter is null ? message : string.Format(message, problem.Parameter));
         }
 
