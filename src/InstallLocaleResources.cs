@@ -33,10 +33,10 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment
             if (culture.Length >= 2)
             {
                 var twoLetter = culture[..2];
-                var by2 = items.FirstOrDefault(l =>
+                var byTwoLetter = items.FirstOrDefault(l =>
                     l.Culture.StartsWith(twoLetter, StringComparison.InvariantCultureIgnoreCase));
-                if (by2 != null)
-                    return by2.Value;
+                if (byTwoLetter != null)
+                    return byTwoLetter.Value;
             }
 
             var en = items.FirstOrDefault(l => l.Culture.Equals("en-US", StringComparison.InvariantCultureIgnoreCase));

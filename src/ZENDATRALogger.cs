@@ -38,7 +38,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment
             return _filePath;
         }
 
-        /// <summary>s
+        /// <summary>
         /// Debug-Mode wird im Konstruktor gesetzt
         /// </summary>
         /// <param name="showDebugInfo"></param>

@@ -13,9 +13,9 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Helpers;
 
 public class ResolveViewPathHelper
 {
-    public static async Task<string> GetViewPathAsync(string viewname) {
-        if(!viewname.EndsWith(".cshtml", StringComparison.InvariantCultureIgnoreCase)) { viewname += ".cshtml"; }
-        return await GetThemesPathAsync(viewname);
+    public static async Task<string> GetViewPathAsync(string viewName) {
+        if(!viewName.EndsWith(".cshtml", StringComparison.InvariantCultureIgnoreCase)) { viewName += ".cshtml"; }
+        return await GetThemesPathAsync(viewName);
     }
     
     public static async Task<string> GetThemesPathAsync(string file)

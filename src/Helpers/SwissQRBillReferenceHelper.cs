@@ -17,7 +17,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Helpers
         /// <summary>
         /// ISO 7064 MOD10 recursive lookup table.
         /// </summary>
-        private static readonly int[] Table = { 0, 9, 4, 6, 8, 2, 7, 1, 3, 5 };
+        private static readonly int[] Mod10Table = { 0, 9, 4, 6, 8, 2, 7, 1, 3, 5 };
 
         private static readonly Regex SwissOrLiechtensteinIbanRegex = new Regex("^(CH|LI)[0-9]{7}[0-9A-Z]{12}$", RegexOptions.Compiled);
         private static readonly Regex QrReferencePrefixRegex = new Regex("^[0-9]{0," + SwissQRBillDefaults.QrReferencePrefixMaxLength + "}$", RegexOptions.Compiled);
@@ -144,7 +144,7 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Helpers
                     throw new ArgumentException("Only digits are allowed.", nameof(digits));
                 }
 
-                carry = Table[(carry + ch - '0') % 10];
+                carry = Mod10Table[(carry + ch - '0') % 10];
             }
 
             return (10 - carry) % 10;
@@ -217,9 +217,9 @@ namespace MelveVo.Plugin.Payments.SwissQRBillPayment.Helpers
         /// </summary>
         public static string CreateQrReference(string prefix, int orderId)
         {
-            string reference26 = CreateQrReferenceBase(prefix, orderId);
-            string expected = Codecrete.SwissQRBill.Generator.Payments.CreateQRReference(reference26);
-            string actual = reference26 + QrReferenceCheckDigit(reference26).ToString(CultureInfo.InvariantCulture);
+            string referenceBase = CreateQrReferenceBase(prefix, orderId);
+            string expected = Codecrete.SwissQRBill.Generator.Payments.CreateQRReference(referenceBase);
+            string actual = referenceBase + QrReferenceCheckDigit(referenceBase).ToString(CultureInfo.InvariantCulture);
             if (!string.Equals(expected, actual, StringComparison.Ordinal))
             {
                 throw new InvalidOperationException("The library QR reference check digit does not match the standalone implementation. Expected: " + expected + ", actual: " + actual);
